@@ -242,7 +242,7 @@ namespace COTLMultiplayerRoomSizeScaling
 
             _harmony = new Harmony(PluginGuid);
             _harmony.PatchAll(Assembly.GetExecutingAssembly());
-            Logger.LogInfo("COTL Multiplayer Room Size Scaling v0.2.0-8P loaded.");
+            Logger.LogInfo($"COTL Multiplayer Room Size Scaling v{PluginVersion}-8P loaded.");
         }
 
         private void OnDestroy()
