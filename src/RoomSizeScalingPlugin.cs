@@ -16,10 +16,10 @@ namespace COTLMultiplayerRoomSizeScaling
     {
         private static MethodBase TargetMethod()
         {
-            return AccessTools.Method(typeof(MMRoomGeneration.GenerateRoom), "GetRandomEncounterIsland");
+            return AccessTools.Method(typeof(GenerateRoom), "GetRandomEncounterIsland");
         }
 
-        private static void Postfix(MMRoomGeneration.GenerateRoom __instance, ref MMRoomGeneration.IslandPiece __result)
+        private static void Postfix(GenerateRoom __instance, ref IslandPiece __result)
         {
             RoomSizeScalingPlugin plugin = RoomSizeScalingPlugin.Instance;
             // Any missing input leaves the game's own pick unchanged.
@@ -32,7 +32,7 @@ namespace COTLMultiplayerRoomSizeScaling
             if (currentRoom != null && !string.IsNullOrEmpty(currentRoom.GameObjectPath))
                 return;
 
-            List<MMRoomGeneration.IslandPiece> source = __instance.StartPieces;
+            List<IslandPiece> source = __instance.StartPieces;
             if (source == null || source.Count == 0)
                 return;
 
@@ -60,16 +60,16 @@ namespace COTLMultiplayerRoomSizeScaling
             if (UnityEngine.Random.value < keepVanillaChance || UnityEngine.Random.value > biasStrength)
                 return;
 
-            List<MMRoomGeneration.IslandPiece> available = CollectAvailableCandidates(source);
+            List<IslandPiece> available = CollectAvailableCandidates(source);
             if (available.Count == 0)
                 return;
 
             float currentArea = GetArea(__result);
-            MMRoomGeneration.IslandPiece best = __result;
+            IslandPiece best = __result;
             float bestArea = currentArea;
             for (int i = 0; i < available.Count; i++)
             {
-                MMRoomGeneration.IslandPiece candidate = available[i];
+                IslandPiece candidate = available[i];
                 float candidateArea = GetArea(candidate);
                 // Because the comparison is strict, ties keep the earlier piece, and the vanilla
                 // result stays unless it is strictly exceeded.
@@ -97,13 +97,13 @@ namespace COTLMultiplayerRoomSizeScaling
             __result = best;
         }
 
-        private static List<MMRoomGeneration.IslandPiece> CollectAvailableCandidates(List<MMRoomGeneration.IslandPiece> source)
+        private static List<IslandPiece> CollectAvailableCandidates(List<IslandPiece> source)
         {
-            List<MMRoomGeneration.IslandPiece> output = new List<MMRoomGeneration.IslandPiece>();
+            List<IslandPiece> output = new List<IslandPiece>();
 
             for (int i = 0; i < source.Count; i++)
             {
-                MMRoomGeneration.IslandPiece piece = source[i];
+                IslandPiece piece = source[i];
                 if (piece == null || piece.Encounters == null || piece.Encounters.ObjectList == null)
                     continue;
 
@@ -111,7 +111,7 @@ namespace COTLMultiplayerRoomSizeScaling
                 int availableUsedCount = 0;
                 for (int j = 0; j < piece.Encounters.ObjectList.Count; j++)
                 {
-                    MMRoomGeneration.IslandPiece.GameObjectAndProbability encounter = piece.Encounters.ObjectList[j];
+                    IslandPiece.GameObjectAndProbability encounter = piece.Encounters.ObjectList[j];
                     if (encounter == null || !IsAvailableOnCurrentLayer(encounter))
                         continue;
 
@@ -140,7 +140,7 @@ namespace COTLMultiplayerRoomSizeScaling
             return output;
         }
 
-        private static float GetArea(MMRoomGeneration.IslandPiece piece)
+        private static float GetArea(IslandPiece piece)
         {
             if (piece == null)
                 return 0f;
@@ -169,12 +169,12 @@ namespace COTLMultiplayerRoomSizeScaling
                 area += a.x * b.y - b.x * a.y;
             }
 
-            area = UnityEngine.Mathf.Abs((float)(area * 0.5));
+            area = Mathf.Abs((float)(area * 0.5));
             // A zero result (all points collinear) also falls back to the bounds rectangle.
             return (area > 0f) ? (float)area : collider.bounds.size.x * collider.bounds.size.y;
         }
 
-        private static bool IsAvailableOnCurrentLayer(MMRoomGeneration.IslandPiece.GameObjectAndProbability encounter)
+        private static bool IsAvailableOnCurrentLayer(IslandPiece.GameObjectAndProbability encounter)
         {
             // When all layers are in use, the per-layer flags are ignored.
             if (GameManager.DungeonUseAllLayers)
